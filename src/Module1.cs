@@ -1,0 +1,577 @@
+internal partial class Module1
+{
+    [System.Runtime.CompilerServices.FixedAddressValueType]
+    internal static int bq;
+
+    [System.Runtime.CompilerServices.FixedAddressValueType]
+    internal static b.Progress.State bt;
+
+    [System.Runtime.CompilerServices.FixedAddressValueType]
+    internal static bool bv;
+
+    [System.Runtime.CompilerServices.FixedAddressValueType]
+    internal static b.Progress.State bz;
+
+    [System.Runtime.CompilerServices.FixedAddressValueType]
+    internal static int cb;
+
+    [System.Runtime.CompilerServices.FixedAddressValueType]
+    internal static b.Progress.State ce;
+
+    [System.Runtime.CompilerServices.FixedAddressValueType]
+    internal static b.Progress.State ch;
+
+    [System.Runtime.CompilerServices.FixedAddressValueType]
+    internal static uint __exit_list_size_app_domain;
+
+    [System.Runtime.CompilerServices.FixedAddressValueType]
+    internal static b.j cy;
+
+    [System.Runtime.CompilerServices.FixedAddressValueType]
+    internal static unsafe delegate*<void>* __onexitbegin_app_domain;
+
+    [System.Runtime.CompilerServices.FixedAddressValueType]
+    internal static unsafe delegate*<void>* __onexitend_app_domain;
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
+    [System.Security.SuppressUnmanagedCodeSecurity]
+    public static extern uint _mainCRTStartup();
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
+    [System.Security.SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void* _getFiberPtrId();
+
+    [System.Runtime.InteropServices.DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
+    [System.Security.SuppressUnmanagedCodeSecurity]
+    public static extern void _amsg_exit(int p0);
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
+    [System.Security.SuppressUnmanagedCodeSecurity]
+    public static extern void __security_init_cookie();
+
+    [System.Runtime.InteropServices.DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
+    [System.Security.SuppressUnmanagedCodeSecurity]
+    public static extern void Sleep(uint p0);
+
+    [System.Runtime.InteropServices.DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
+    [System.Security.SuppressUnmanagedCodeSecurity]
+    public static extern void gr(string p0, System.Exception p1);
+
+    [System.Runtime.InteropServices.DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
+    [System.Security.SuppressUnmanagedCodeSecurity]
+    public static extern void gr(string p0);
+
+    [System.Runtime.InteropServices.DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
+    [System.Security.SuppressUnmanagedCodeSecurity]
+    public static extern void gs();
+
+    [System.Runtime.InteropServices.DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
+    [System.Security.SuppressUnmanagedCodeSecurity]
+    public static extern void gt(System.Exception p0, System.Exception p1);
+
+    [System.Runtime.InteropServices.DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
+    [System.Security.SuppressUnmanagedCodeSecurity]
+    public static extern void gu(System.EventHandler p0);
+
+    [System.Runtime.InteropServices.DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
+    [System.Security.SuppressUnmanagedCodeSecurity]
+    public static extern void _cexit();
+
+    [System.Runtime.InteropServices.DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
+    [System.Security.SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int __FrameUnwindFilter(_EXCEPTION_POINTERS *p0);
+
+    [System.Runtime.InteropServices.DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
+    [System.Security.SuppressUnmanagedCodeSecurity]
+    public static extern unsafe uint accept(uint p0, sockaddr *p1, int *p2);
+
+    [System.Runtime.InteropServices.DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
+    [System.Security.SuppressUnmanagedCodeSecurity]
+    public static extern int listen(uint p0, int p1);
+
+    [System.Runtime.InteropServices.DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
+    [System.Security.SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int bind(uint p0, sockaddr *p1, int p2);
+
+    [System.Runtime.InteropServices.DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
+    [System.Security.SuppressUnmanagedCodeSecurity]
+    public static extern uint htonl(uint p0);
+
+    [System.Runtime.InteropServices.DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
+    [System.Security.SuppressUnmanagedCodeSecurity]
+    public static extern ushort htons(ushort p0);
+
+    [System.Runtime.InteropServices.DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
+    [System.Security.SuppressUnmanagedCodeSecurity]
+    public static extern uint socket(int p0, int p1, int p2);
+
+    [System.Runtime.InteropServices.DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
+    [System.Security.SuppressUnmanagedCodeSecurity]
+    public static extern int WSACleanup();
+
+    [System.Runtime.InteropServices.DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
+    [System.Security.SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int WSAStartup(ushort p0, WSAData *p1);
+
+    [System.Runtime.InteropServices.DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
+    [System.Security.SuppressUnmanagedCodeSecurity]
+    public static extern int closesocket(uint p0);
+
+    [System.Runtime.InteropServices.DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
+    [System.Security.SuppressUnmanagedCodeSecurity]
+    public static extern unsafe sbyte *inet_ntoa(in_addr p0);
+
+    [System.Runtime.InteropServices.DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
+    [System.Security.SuppressUnmanagedCodeSecurity]
+    public static extern unsafe hostent *gethostbyname(sbyte *p0);
+
+    [System.Runtime.InteropServices.DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
+    [System.Security.SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int gethostname(sbyte *p0, int p1);
+
+    [System.Runtime.InteropServices.DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
+    [System.Security.SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void delete(void *p0);
+
+    [System.Runtime.InteropServices.DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
+    [System.Security.SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void *@new(uint p0);
+
+    [System.Runtime.InteropServices.DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
+    [System.Security.SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int recv(uint p0, sbyte *p1, int p2, int p3);
+
+    [System.Runtime.InteropServices.DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
+    [System.Security.SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int send(uint p0, sbyte *p1, int p2, int p3);
+
+    [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
+    internal static bool eb()
+    {
+        return (byte)(__native_dllmain_reason!=uint.MaxValue ? 1 : 0) != 0;
+    }
+
+    [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
+    internal static bool ec()
+    {
+        return (byte)(__native_dllmain_reason==1u ? 1 : 0) != 0;
+    }
+
+    [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
+    internal static bool ed()
+    {
+        return (byte)(__native_dllmain_reason==0u ? 1 : 0) != 0;
+    }
+
+    [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
+    internal static bool ee()
+    {
+        return (byte)(__native_vcclrit_reason!=uint.MaxValue ? 1 : 0) != 0;
+    }
+
+    [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
+    internal static bool ef()
+    {
+        return (byte)(__native_dllmain_reason!=uint.MaxValue ? 1 : 0) == 0 || (byte)(ee() ? 1 : 0) != 0 || (byte)(ec() ? 1 : 0) == 0 && (byte)(ed() ? 1 : 0) == 0;
+    }
+
+    internal static unsafe int eg(void* cookie)
+    {
+        System.GC.KeepAlive(int.MaxValue);
+        return 0;
+    }
+
+    [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
+    internal static bool ej()
+    {
+        return (byte)(eh() && !cj || ei() && !cl && __native_startup_state==__enative_startup_state.__uninitialized ? 1 : 0) != 0;
+    }
+
+    [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
+    internal static bool ek()
+    {
+        return ck;
+    }
+
+    internal static void em()
+    {
+        cb = 0;
+    }
+
+    internal static void en()
+    {
+        bq = 0;
+    }
+
+    internal static void eo()
+    {
+        bv = false;
+    }
+
+    internal static void ep()
+    {
+        ce = b.Progress.State.pending;
+    }
+
+    internal static void eq()
+    {
+        bz = b.Progress.State.pending;
+    }
+
+    internal static void er()
+    {
+        ch = b.Progress.State.pending;
+    }
+
+    internal static void es()
+    {
+        bt = b.Progress.State.pending;
+    }
+
+    internal static unsafe void eu(b.LanguageSupport* support)
+    {
+        fk((e*)support, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
+        el();
+    }
+
+    [System.Diagnostics.DebuggerStepThrough]
+    internal static unsafe void ey(b.LanguageSupport* support)
+    {
+        fk((e*)support, "The C++ module failed to load during registration for the unload events.\n");
+        gu(new System.EventHandler(fd));
+    }
+
+    internal static void fa()
+    {
+        _app_exit_callback();
+    }
+
+    internal static unsafe int fb(void* cookie)
+    {
+        _exit_callback();
+        cj = false;
+        if ((byte)(cu ? 1 : 0) != 0)
+        {
+            _cexit();
+            __native_startup_state = __enative_startup_state.__uninitialized;
+            cu = false;
+        }
+        cl = false;
+        return 0;
+    }
+
+    [System.Runtime.ConstrainedExecution.ReliabilityContract(System.Runtime.ConstrainedExecution.Consistency.WillNotCorruptState, System.Runtime.ConstrainedExecution.Cer.Success)]
+    [System.Runtime.ConstrainedExecution.PrePrepareMethod]
+    internal static void fd(object source, System.EventArgs arguments)
+    {
+        if (cb != 0 && System.Threading.Interlocked.Exchange(ref bq, 1) == 0)
+        {
+            bool is_last = (System.Threading.Interlocked.Decrement(ref cm)==0 ? 1 : 0) != 0;
+            _app_exit_callback();
+            if ((byte)(is_last ? 1 : 0) != 0)
+            {
+                fc();
+            }
+        }
+    }
+
+    [System.Runtime.ConstrainedExecution.ReliabilityContract(System.Runtime.ConstrainedExecution.Consistency.WillNotCorruptState, System.Runtime.ConstrainedExecution.Cer.Success)]
+    [System.Diagnostics.DebuggerStepThrough]
+    internal static unsafe void fe(b.LanguageSupport* support, System.Exception innerException)
+    {
+        try
+        {
+            bool is_last = (System.Threading.Interlocked.Decrement(ref cm) == 0 ? 1 : 0) != 0;
+            fa();
+            if ((byte)(is_last ? 1 : 0) != 0)
+            {
+                fc();
+            }
+        }
+        catch (System.Exception ev)
+        {
+            gt(innerException, ev);
+        }
+        catch
+        {
+            gt(innerException, null);
+        }
+    }
+
+    [System.Diagnostics.DebuggerStepThrough]
+    [System.Runtime.ConstrainedExecution.ReliabilityContract(System.Runtime.ConstrainedExecution.Consistency.WillNotCorruptState, System.Runtime.ConstrainedExecution.Cer.Success)]
+    internal static unsafe void ff(b.LanguageSupport* support)
+    {
+        bool incremented = false;
+        System.Runtime.CompilerServices.RuntimeHelpers.PrepareConstrainedRegions();
+        try
+        {
+            fk((e*)support, "The C++ module failed to load.\n");
+            System.Runtime.CompilerServices.RuntimeHelpers.PrepareConstrainedRegions();
+            try
+            {
+            }
+            finally
+            {
+                System.Threading.Interlocked.Increment(ref cm);
+                incremented = true;
+            }
+            ez(support);
+        }
+        catch (System.Exception ev)
+        {
+            if ((byte)(incremented ? 1 : 0) != 0)
+            {
+                fe(support, ev);
+            }
+            gr(fl((e*)support), ev);
+        }
+        catch
+        {
+            if ((byte)(incremented ? 1 : 0) != 0)
+            {
+                fe(support, null);
+            }
+            gr(fl((e*)support), null);
+        }
+    }
+
+    internal static unsafe b.LanguageSupport *fg(b.LanguageSupport* support)
+    {
+        fi((e*)support);
+        return support;
+    }
+
+    internal static unsafe void fh(b.LanguageSupport* support)
+    {
+        fj((e*)support);
+    }
+
+    [System.Diagnostics.DebuggerStepThrough]
+    internal static unsafe e *fi(e *i)
+    {
+        System.IntPtr value = (System.IntPtr)System.Runtime.InteropServices.GCHandle.Alloc(null);
+        *(void* *)i=value.ToPointer();
+        return i;
+    }
+
+    [System.Diagnostics.DebuggerStepThrough]
+    internal static unsafe void fj(e *i)
+    {
+        System.IntPtr native_handle = (System.IntPtr)(void*)*(void* *)i;
+        System.Runtime.InteropServices.GCHandle managed_handle = System.Runtime.InteropServices.GCHandle.FromIntPtr(native_handle);
+        managed_handle.Free();
+        *(void* *)i=(void*)0;
+    }
+
+    [System.Diagnostics.DebuggerStepThrough]
+    internal static unsafe e *fk(e *i, string value)
+    {
+        System.IntPtr native_handle = (System.IntPtr)(void*)*(void* *)i;
+        System.Runtime.InteropServices.GCHandle managed_handle = System.Runtime.InteropServices.GCHandle.FromIntPtr(native_handle);
+        managed_handle.Target = value;
+        return i;
+    }
+
+    internal static unsafe string fl(e *i)
+    {
+        System.IntPtr native_handle = (System.IntPtr)(void*)*(void* *)i;
+        System.Runtime.InteropServices.GCHandle managed_handle = System.Runtime.InteropServices.GCHandle.FromIntPtr(native_handle);
+        return (string)managed_handle.Target;
+    }
+
+    internal static unsafe void fq()
+    {
+        _atexit_m_appdomain(&fr);
+    }
+
+    [System.Diagnostics.DebuggerStepThrough]
+    [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
+    internal static bool fu()
+    {
+        if (!fn())
+        {
+            fm();
+        }
+        return (byte)(fn() ? 1 : 0) != 0;
+    }
+
+    [System.Diagnostics.DebuggerStepThrough]
+    internal static unsafe int _initatexit_m()
+    {
+        bool ifm = (byte)(fu() ? 1 : 0) != 0;
+        int result = 0;
+        if (ifm == true)
+        {
+            System.IntPtr buffer = System.Runtime.InteropServices.Marshal.AllocHGlobal(128);
+            dc=(delegate*<void>*)(void*)buffer;
+            db=dc;
+            da=32u;
+            result=1;
+        }
+        return result;
+    }
+
+    [System.Diagnostics.DebuggerStepThrough]
+    internal static unsafe int _initatexit_app_domain()
+    {
+        bool ifm = (byte)(fu() ? 1 : 0) != 0;
+        if (ifm == true)
+        {
+            System.IntPtr buffer = System.Runtime.InteropServices.Marshal.AllocHGlobal(128);
+            __onexitbegin_app_domain=(delegate*<void>*)(void*)buffer;
+            __onexitend_app_domain=__onexitbegin_app_domain;
+            __exit_list_size_app_domain=32u;
+        }
+        return 1;
+    }
+
+    [System.Diagnostics.DebuggerStepThrough]
+    internal static unsafe void fv(b.j *i, object value)
+    {
+        *(void* *)i=(void*)0;
+        fz(i, value);
+    }
+
+    [System.Diagnostics.DebuggerStepThrough]
+    internal static unsafe System.ValueType fy(b.j *i)
+    {
+        uint native_handle = *(uint *)i;
+        if (native_handle != 0u)
+        {
+            System.IntPtr __ptr_value = new System.IntPtr(native_handle);
+            return (System.ValueType)System.Runtime.InteropServices.GCHandle.FromIntPtr(__ptr_value);
+        }
+        else
+        {
+            return null;
+        }
+    }
+
+    [System.Diagnostics.DebuggerStepThrough]
+    internal static System.ModuleHandle ga()
+    {
+        return typeof(b.ThisModule).Module.ModuleHandle;
+    }
+
+    [System.Diagnostics.DebuggerStepThrough]
+    internal static unsafe delegate*<void*> gb(delegate*<void*> methodToken)
+    {
+        System.IntPtr value = ga().ResolveMethodHandle((int)methodToken).GetFunctionPointer();
+        return (delegate*<void*>)(void*)value;
+    }
+
+    internal static unsafe ServerMessage *gc(ServerMessage *m)
+    {
+        *(short*)m=20;
+        *((sbyte*)m+2)=0;
+        return m;
+    }
+    
+    internal static unsafe ClientMessage *gd(ClientMessage *m)
+    {
+        return m;
+    }
+
+    internal static int PlayerOnline(int i)
+    {
+        return (1 << i) & PlHere;
+    }
+
+    internal static unsafe Pocket *gf(Pocket *p)
+    {
+        p->bsize=0;
+        p->size=0;
+        p->cur=0;
+        return p;
+    }
+
+    internal static unsafe Pocket *gf(Pocket *p, int front_space, int back_space)
+    {
+        p->bsize=0;
+        p->cur=front_space;
+        int sl = back_space + front_space;
+        p->size=sl;
+        p->buf=(sbyte*)@new((uint)sl);
+        return p;
+    }
+
+    internal static unsafe void gg(Pocket *p)
+    {
+        if (p->size!=0)
+            delete(p->buf);
+        p->size=0;
+        p->bsize=0;
+        p->cur=0;
+    }
+
+    internal static unsafe void gh(Pocket *p, int it)
+    {	
+        MySend(it, (sbyte*)&p->bsize, 4);
+        MySend(it, &p->buf[p->cur], p->bsize);
+    }
+  
+    internal static unsafe void gi(Pocket *p, int it)
+    {
+        if (p->size!=0)
+            delete(p->buf);
+        p->size=0;
+        p->bsize=0;
+        p->cur=0;
+        
+        // Теперь получим. :-)
+        MyRecv(it, (sbyte*)&p->bsize, 4);
+        int sl=p->bsize;
+        if (sl!=0)
+        {
+            p->buf=(sbyte*)@new((uint)sl);
+            sl=p->bsize;
+            p->size=sl;
+            MyRecv(it, &p->buf[p->cur], sl);
+        }
+    }
+
+    internal static unsafe void gn(Pocket *p)
+    {
+        if (p->size!=0)
+            delete(p->buf);
+        p->size=0;
+        p->bsize=0;
+        p->cur=0;
+    }
+
+    internal static unsafe int go(Pocket *p)
+    {
+        return p->bsize;
+    }
+
+    internal static unsafe sbyte *gq(Pocket *p)
+    {
+        return &p->buf[p->cur];
+    }
+}
