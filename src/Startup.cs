@@ -1,0 +1,195 @@
+// The module's start-up and exit: the CRT state and functions that Module1.cs calls.
+internal partial class Module1
+{
+    internal enum __enative_startup_state
+    {
+        __uninitialized,
+        __initializing,
+        __initialized
+    }
+
+    internal static uint __native_dllmain_reason = uint.MaxValue;
+    internal static uint __native_vcclrit_reason = uint.MaxValue;
+    internal static __enative_startup_state __native_startup_state;
+
+    internal static bool cj;
+    internal static bool ck;
+    internal static bool cl;
+    internal static bool cu;
+    internal static int cm;
+
+    internal static uint da;
+    internal static unsafe void** db;
+    internal static unsafe void** dc;
+
+    static unsafe Module1()
+    {
+        b.LanguageSupport support;
+        ff(fg(&support));
+        fh(&support);
+    }
+
+    internal static unsafe void ez(b.LanguageSupport* support)
+    {
+        if (!ef())
+            _amsg_exit(33);
+        _initterm_m("em", "en", "eo", "ep", "eq", "er", "es");
+        bv = System.AppDomain.CurrentDomain.IsDefaultAppDomain();
+
+        if (bv)
+        {
+            ce = b.Progress.State.started;
+            eu(support);
+            ce = b.Progress.State.completed;
+        }
+
+        fk((e*)support, "The C++ module failed to load during native initialization.\n");
+        bz = b.Progress.State.started;
+        __native_startup_state = __enative_startup_state.__initializing;
+        __native_startup_state = __enative_startup_state.__initialized;
+        cu = true;
+        cl = true;
+        bz = b.Progress.State.completed;
+
+        fk((e*)support, "The C++ module failed to load during process initialization.\n");
+        ch = b.Progress.State.started;
+        _initterm_m("_initatexit_m");
+        cj = true;
+        ch = b.Progress.State.completed;
+
+        fk((e*)support, "The C++ module failed to load during appdomain initialization.\n");
+        bt = b.Progress.State.started;
+        _initterm_m("_initatexit_app_domain", "fq");
+        bt = b.Progress.State.completed;
+
+        ey(support);
+        cb = 1;
+    }
+
+    // Calls the initializers through gb, by their method tokens.
+    internal static unsafe void _initterm_m(params string[] names)
+    {
+        foreach (string name in names)
+            ((delegate*<void>)gb((delegate*<void*>)typeof(Module1).GetMethod(name, System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).MetadataToken))();
+    }
+
+    // The module has a per-process stage (_initatexit_m) and a native one (_cexit at exit).
+    internal static bool eh()
+    {
+        return true;
+    }
+
+    internal static bool ei()
+    {
+        return true;
+    }
+
+    internal static unsafe void el()
+    {
+        if (ej())
+            eg(null);
+        ck = true;
+    }
+
+    internal static unsafe void fc()
+    {
+        if (ek())
+            fb(null);
+    }
+
+    internal static unsafe bool fn()
+    {
+        fixed (b.j* lockHandle = &cy)
+            return fy(lockHandle) != null;
+    }
+
+    internal static unsafe void fm()
+    {
+        fixed (b.j* lockHandle = &cy)
+            fv(lockHandle, new object());
+    }
+
+    internal static unsafe void fz(b.j* i, object value)
+    {
+        System.IntPtr handle = (System.IntPtr)System.Runtime.InteropServices.GCHandle.Alloc(value);
+        *(void**)i = handle.ToPointer();
+    }
+
+    internal static unsafe void fr()
+    {
+        fixed (b.j* lockHandle = &cy)
+        {
+            ((System.Runtime.InteropServices.GCHandle)fy(lockHandle)).Free();
+            *(void**)lockHandle = null;
+        }
+    }
+
+    internal static unsafe void _atexit_m_appdomain(delegate*<void> f)
+    {
+        fixed (b.j* lockHandle = &cy)
+        lock (((System.Runtime.InteropServices.GCHandle)fy(lockHandle)).Target)
+        {
+            if (__onexitend_app_domain - __onexitbegin_app_domain == __exit_list_size_app_domain)
+            {
+                System.IntPtr grown = System.Runtime.InteropServices.Marshal.ReAllocHGlobal((System.IntPtr)__onexitbegin_app_domain, (System.IntPtr)(2 * __exit_list_size_app_domain * sizeof(void*)));
+                __onexitbegin_app_domain = (void**)(void*)grown;
+                __onexitend_app_domain = __onexitbegin_app_domain + __exit_list_size_app_domain;
+                __exit_list_size_app_domain *= 2;
+            }
+            *__onexitend_app_domain++ = (void*)f;
+        }
+    }
+
+    internal static unsafe void _app_exit_callback()
+    {
+        RunExitList(ref __onexitbegin_app_domain, ref __onexitend_app_domain);
+    }
+
+    internal static unsafe void _exit_callback()
+    {
+        RunExitList(ref dc, ref db);
+    }
+
+    // Runs an at-exit list newest first, once, and frees it.
+    internal static unsafe void RunExitList(ref void** begin, ref void** end)
+    {
+        if (begin == null)
+            return;
+        while (end != begin)
+            ((delegate*<void>)*--end)();
+        System.Runtime.InteropServices.Marshal.FreeHGlobal((System.IntPtr)begin);
+        begin = end = null;
+    }
+}
+
+namespace b
+{
+    internal static class Progress
+    {
+        internal enum State
+        {
+            pending,
+            started,
+            completed
+        }
+    }
+
+    internal struct LanguageSupport
+    {
+        internal e ErrorMessage;
+    }
+
+    internal class ThisModule
+    {
+    }
+
+    internal struct j
+    {
+        internal System.IntPtr handle;
+    }
+}
+
+internal struct e
+{
+    internal System.IntPtr handle;
+}
