@@ -16,9 +16,20 @@ public class ServerTests
         return port;
     }
 
-    static Task<int> Start(int port)
+    static Task<int> Start(out BinaryReader first, out BinaryReader second)
     {
-        return Task.Run(() => Module1.Main(new[] { "2", port.ToString() }));
+        int port = FreePort();
+        Task<int> server = Task.Run(() => Module1.Main(new[] { "2", port.ToString() }));
+        first = Join(port);
+        second = Join(port);
+        return server;
+    }
+
+    static async Task LeaveAll(Task<int> server, params BinaryReader[] players)
+    {
+        foreach (BinaryReader player in players)
+            player.Close();
+        Assert.Equal(0, await server);
     }
 
     static BinaryReader Join(int port)
@@ -49,24 +60,18 @@ public class ServerTests
     [Fact]
     public async Task PlayersJoinAndAreWelcomedWithTheirNumbers()
     {
-        int port = FreePort();
-        Task<int> server = Start(port);
-        BinaryReader first = Join(port), second = Join(port);
+        Task<int> server = Start(out BinaryReader first, out BinaryReader second);
         byte[] welcome = Receive(first);
         Assert.Equal(20, BitConverter.ToInt16(welcome, 0));
         Assert.Equal(0, welcome[2]);
         Assert.Equal(1, Receive(second)[2]);
-        first.Close();
-        second.Close();
-        Assert.Equal(0, await server);
+        await LeaveAll(server, first, second);
     }
 
     [Fact]
     public async Task PocketsAreRelayedToEveryone()
     {
-        int port = FreePort();
-        Task<int> server = Start(port);
-        BinaryReader first = Join(port), second = Join(port);
+        Task<int> server = Start(out BinaryReader first, out BinaryReader second);
         Receive(first);
         Receive(second);
         Send(first, 1, 2, 3);
@@ -76,42 +81,33 @@ public class ServerTests
             Assert.Equal(new byte[] { 1, 2, 3 }, Receive(player));
             Assert.Equal(new byte[] { 4 }, Receive(player));
         }
-        first.Close();
-        second.Close();
-        Assert.Equal(0, await server);
+        await LeaveAll(server, first, second);
     }
 
     [Fact]
     public async Task AnEmptyPocketReachesNobody()
     {
-        int port = FreePort();
-        Task<int> server = Start(port);
-        BinaryReader first = Join(port), second = Join(port);
+        Task<int> server = Start(out BinaryReader first, out BinaryReader second);
         Receive(first);
         Receive(second);
         Send(first);
         Send(second, 7);
         Assert.Equal(new byte[] { 7 }, Receive(first));
         Assert.Equal(new byte[] { 7 }, Receive(second));
-        first.Close();
-        second.Close();
-        Assert.Equal(0, await server);
+        await LeaveAll(server, first, second);
     }
 
     [Fact]
     public async Task APlayerWhoLeavesIsDroppedAndTheLastEndsTheServer()
     {
-        int port = FreePort();
-        Task<int> server = Start(port);
-        BinaryReader first = Join(port), second = Join(port);
+        Task<int> server = Start(out BinaryReader first, out BinaryReader second);
         Receive(first);
         Receive(second);
         first.Close();
         Send(second, 9);
         Assert.Equal(new byte[] { 9 }, Receive(second));
         Assert.Equal(0, Module1.PlayerOnline(0));
-        second.Close();
-        Assert.Equal(0, await server);
+        await LeaveAll(server, second);
     }
 
     [Fact]
