@@ -25,6 +25,14 @@ public class ServerTests
         return server;
     }
 
+    static Task<int> StartWelcomed(out BinaryReader first, out BinaryReader second)
+    {
+        Task<int> server = Start(out first, out second);
+        Receive(first);
+        Receive(second);
+        return server;
+    }
+
     static async Task LeaveAll(Task<int> server, params BinaryReader[] players)
     {
         foreach (BinaryReader player in players)
@@ -71,9 +79,7 @@ public class ServerTests
     [Fact]
     public async Task PocketsAreRelayedToEveryone()
     {
-        Task<int> server = Start(out BinaryReader first, out BinaryReader second);
-        Receive(first);
-        Receive(second);
+        Task<int> server = StartWelcomed(out BinaryReader first, out BinaryReader second);
         Send(first, 1, 2, 3);
         Send(second, 4);
         foreach (BinaryReader player in new[] { first, second })
@@ -87,9 +93,7 @@ public class ServerTests
     [Fact]
     public async Task AnEmptyPocketReachesNobody()
     {
-        Task<int> server = Start(out BinaryReader first, out BinaryReader second);
-        Receive(first);
-        Receive(second);
+        Task<int> server = StartWelcomed(out BinaryReader first, out BinaryReader second);
         Send(first);
         Send(second, 7);
         Assert.Equal(new byte[] { 7 }, Receive(first));
@@ -100,9 +104,7 @@ public class ServerTests
     [Fact]
     public async Task APlayerWhoLeavesIsDroppedAndTheLastEndsTheServer()
     {
-        Task<int> server = Start(out BinaryReader first, out BinaryReader second);
-        Receive(first);
-        Receive(second);
+        Task<int> server = StartWelcomed(out BinaryReader first, out BinaryReader second);
         first.Close();
         Send(second, 9);
         Assert.Equal(new byte[] { 9 }, Receive(second));
