@@ -554,7 +554,15 @@ internal partial class Module1
         int sl=p->bsize;
         if (sl!=0)
         {
-            p->buf=(sbyte*)@new((uint)sl);
+            p->buf=sl>0 ? (sbyte*)@new((uint)sl) : null;
+            if (p->buf==null)
+            {
+                // A length that can't be held: the player's stream can't be followed, so the player is dropped.
+                PlHere &= ~(1 << it);
+                closesocket(PlSocket[it]);
+                System.Console.WriteLine("Player " + it + " has left");
+                return;
+            }
             sl=p->bsize;
             p->size=sl;
             MyRecv(it, &p->buf[p->cur], sl);

@@ -113,6 +113,17 @@ public class ServerTests
     }
 
     [Fact]
+    public async Task APlayerWhoSendsANegativeLengthIsDropped()
+    {
+        Task<int> server = StartWelcomed(out BinaryReader first, out BinaryReader second);
+        new BinaryWriter(first.BaseStream).Write(-1);
+        Send(second, 5);
+        Assert.Equal(new byte[] { 5 }, Receive(second));
+        Assert.Equal(0, Module1.PlayerOnline(0));
+        await LeaveAll(server, first, second);
+    }
+
+    [Fact]
     public void APortAlreadyHeldGivesOne()
     {
         TcpListener holder = new TcpListener(IPAddress.Any, 0);
