@@ -466,8 +466,8 @@ internal partial class Module1
     [System.Diagnostics.DebuggerStepThrough]
     internal static unsafe System.ValueType fy(b.j *i)
     {
-        uint native_handle = *(uint *)i;
-        if (native_handle != 0u)
+        void* native_handle = *(void* *)i;
+        if (native_handle != null)
         {
             System.IntPtr __ptr_value = new System.IntPtr(native_handle);
             return (System.ValueType)System.Runtime.InteropServices.GCHandle.FromIntPtr(__ptr_value);
