@@ -558,9 +558,7 @@ internal partial class Module1
             if (p->buf==null)
             {
                 // A length that can't be held: the player's stream can't be followed, so the player is dropped.
-                PlHere &= ~(1 << it);
-                closesocket(PlSocket[it]);
-                System.Console.WriteLine("Player " + it + " has left");
+                PlayerLeaves(it);
                 return;
             }
             sl=p->bsize;

@@ -75,14 +75,19 @@ internal partial class Module1
             int moved = receive ? recv(PlSocket[it], bytes, count, 0) : send(PlSocket[it], bytes, count, 0);
             if (moved <= 0)
             {
-                PlHere &= ~(1 << it);
-                closesocket(PlSocket[it]);
-                System.Console.WriteLine("Player " + it + " has left");
+                PlayerLeaves(it);
                 return;
             }
             bytes += moved;
             count -= moved;
         }
+    }
+
+    internal static void PlayerLeaves(int it)
+    {
+        PlHere &= ~(1 << it);
+        closesocket(PlSocket[it]);
+        System.Console.WriteLine("Player " + it + " has left");
     }
 }
 
