@@ -25,7 +25,7 @@ internal partial class Module1
     internal static uint __exit_list_size_app_domain;
 
     [System.Runtime.CompilerServices.FixedAddressValueType]
-    internal static b.j cy;
+    internal static b.ObjectHandle Lock;
 
     [System.Runtime.CompilerServices.FixedAddressValueType]
     internal static unsafe void** __onexitbegin_app_domain;
@@ -260,14 +260,14 @@ internal partial class Module1
 
     internal static unsafe void eu(b.LanguageSupport* support)
     {
-        fk((e*)support, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
+        SetString((StringHandle*)support, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
         el();
     }
 
     [System.Diagnostics.DebuggerStepThrough]
     internal static unsafe void ey(b.LanguageSupport* support)
     {
-        fk((e*)support, "The C++ module failed to load during registration for the unload events.\n");
+        SetString((StringHandle*)support, "The C++ module failed to load during registration for the unload events.\n");
         gu(new System.EventHandler(fd));
     }
 
@@ -336,7 +336,7 @@ internal partial class Module1
         System.Runtime.CompilerServices.RuntimeHelpers.PrepareConstrainedRegions();
         try
         {
-            fk((e*)support, "The C++ module failed to load.\n");
+            SetString((StringHandle*)support, "The C++ module failed to load.\n");
             System.Runtime.CompilerServices.RuntimeHelpers.PrepareConstrainedRegions();
             try
             {
@@ -354,7 +354,7 @@ internal partial class Module1
             {
                 fe(support, ev);
             }
-            gr(fl((e*)support), ev);
+            gr(GetString((StringHandle*)support), ev);
         }
         catch
         {
@@ -362,23 +362,23 @@ internal partial class Module1
             {
                 fe(support, null);
             }
-            gr(fl((e*)support), null);
+            gr(GetString((StringHandle*)support), null);
         }
     }
 
-    internal static unsafe b.LanguageSupport *fg(b.LanguageSupport* support)
+    internal static unsafe b.LanguageSupport *AllocLanguageSupport(b.LanguageSupport* support)
     {
-        fi((e*)support);
+        AllocStringHandle((StringHandle*)support);
         return support;
     }
 
-    internal static unsafe void fh(b.LanguageSupport* support)
+    internal static unsafe void FreeLanguageSupport(b.LanguageSupport* support)
     {
-        fj((e*)support);
+        FreeStringHandle((StringHandle*)support);
     }
 
     [System.Diagnostics.DebuggerStepThrough]
-    internal static unsafe e *fi(e *i)
+    internal static unsafe StringHandle *AllocStringHandle(StringHandle *i)
     {
         System.IntPtr value = (System.IntPtr)System.Runtime.InteropServices.GCHandle.Alloc(null);
         *(void* *)i=value.ToPointer();
@@ -386,7 +386,7 @@ internal partial class Module1
     }
 
     [System.Diagnostics.DebuggerStepThrough]
-    internal static unsafe void fj(e *i)
+    internal static unsafe void FreeStringHandle(StringHandle *i)
     {
         System.IntPtr native_handle = (System.IntPtr)(void*)*(void* *)i;
         System.Runtime.InteropServices.GCHandle managed_handle = System.Runtime.InteropServices.GCHandle.FromIntPtr(native_handle);
@@ -395,7 +395,7 @@ internal partial class Module1
     }
 
     [System.Diagnostics.DebuggerStepThrough]
-    internal static unsafe e *fk(e *i, string value)
+    internal static unsafe StringHandle *SetString(StringHandle *i, string value)
     {
         System.IntPtr native_handle = (System.IntPtr)(void*)*(void* *)i;
         System.Runtime.InteropServices.GCHandle managed_handle = System.Runtime.InteropServices.GCHandle.FromIntPtr(native_handle);
@@ -403,35 +403,35 @@ internal partial class Module1
         return i;
     }
 
-    internal static unsafe string fl(e *i)
+    internal static unsafe string GetString(StringHandle *i)
     {
         System.IntPtr native_handle = (System.IntPtr)(void*)*(void* *)i;
         System.Runtime.InteropServices.GCHandle managed_handle = System.Runtime.InteropServices.GCHandle.FromIntPtr(native_handle);
         return (string)managed_handle.Target;
     }
 
-    internal static unsafe void fq()
+    internal static unsafe void FreeLockAtExit()
     {
-        _atexit_m_appdomain(&fr);
+        _atexit_m_appdomain(&FreeLock);
     }
 
     [System.Diagnostics.DebuggerStepThrough]
     [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
-    internal static bool fu()
+    internal static bool EnsureLock()
     {
-        if (!fn())
+        if (!HasLock())
         {
-            fm();
+            CreateLock();
         }
-        return (byte)(fn() ? 1 : 0) != 0;
+        return (byte)(HasLock() ? 1 : 0) != 0;
     }
 
     [System.Diagnostics.DebuggerStepThrough]
     internal static unsafe int _initatexit_m()
     {
-        bool ifm = (byte)(fu() ? 1 : 0) != 0;
+        bool hasLock = (byte)(EnsureLock() ? 1 : 0) != 0;
         int result = 0;
-        if (ifm == true)
+        if (hasLock == true)
         {
             System.IntPtr buffer = System.Runtime.InteropServices.Marshal.AllocHGlobal(32 * sizeof(void*));
             dc=(void**)(void*)buffer;
@@ -445,8 +445,8 @@ internal partial class Module1
     [System.Diagnostics.DebuggerStepThrough]
     internal static unsafe int _initatexit_app_domain()
     {
-        bool ifm = (byte)(fu() ? 1 : 0) != 0;
-        if (ifm == true)
+        bool hasLock = (byte)(EnsureLock() ? 1 : 0) != 0;
+        if (hasLock == true)
         {
             System.IntPtr buffer = System.Runtime.InteropServices.Marshal.AllocHGlobal(32 * sizeof(void*));
             __onexitbegin_app_domain=(void**)(void*)buffer;
@@ -457,20 +457,20 @@ internal partial class Module1
     }
 
     [System.Diagnostics.DebuggerStepThrough]
-    internal static unsafe void fv(b.j *i, object value)
+    internal static unsafe void InitObjectHandle(b.ObjectHandle *i, object value)
     {
         *(void* *)i=(void*)0;
-        fz(i, value);
+        AllocObjectHandle(i, value);
     }
 
     [System.Diagnostics.DebuggerStepThrough]
-    internal static unsafe System.ValueType fy(b.j *i)
+    internal static unsafe System.ValueType GetObjectHandle(b.ObjectHandle *i)
     {
         void* native_handle = *(void* *)i;
         if (native_handle != null)
         {
-            System.IntPtr __ptr_value = new System.IntPtr(native_handle);
-            return (System.ValueType)System.Runtime.InteropServices.GCHandle.FromIntPtr(__ptr_value);
+            System.IntPtr handle = new System.IntPtr(native_handle);
+            return (System.ValueType)System.Runtime.InteropServices.GCHandle.FromIntPtr(handle);
         }
         else
         {

@@ -25,8 +25,8 @@ internal partial class Module1
     static unsafe Module1()
     {
         b.LanguageSupport support;
-        ff(fg(&support));
-        fh(&support);
+        ff(AllocLanguageSupport(&support));
+        FreeLanguageSupport(&support);
     }
 
     internal static unsafe void ez(b.LanguageSupport* support)
@@ -43,7 +43,7 @@ internal partial class Module1
             ce = b.Progress.State.completed;
         }
 
-        fk((e*)support, "The C++ module failed to load during native initialization.\n");
+        SetString((StringHandle*)support, "The C++ module failed to load during native initialization.\n");
         bz = b.Progress.State.started;
         __native_startup_state = __enative_startup_state.__initializing;
         __native_startup_state = __enative_startup_state.__initialized;
@@ -51,15 +51,15 @@ internal partial class Module1
         cl = true;
         bz = b.Progress.State.completed;
 
-        fk((e*)support, "The C++ module failed to load during process initialization.\n");
+        SetString((StringHandle*)support, "The C++ module failed to load during process initialization.\n");
         ch = b.Progress.State.started;
         _initterm_m("_initatexit_m");
         cj = true;
         ch = b.Progress.State.completed;
 
-        fk((e*)support, "The C++ module failed to load during appdomain initialization.\n");
+        SetString((StringHandle*)support, "The C++ module failed to load during appdomain initialization.\n");
         bt = b.Progress.State.started;
-        _initterm_m("_initatexit_app_domain", "fq");
+        _initterm_m("_initatexit_app_domain", "FreeLockAtExit");
         bt = b.Progress.State.completed;
 
         ey(support);
@@ -97,37 +97,37 @@ internal partial class Module1
             fb(null);
     }
 
-    internal static unsafe bool fn()
+    internal static unsafe bool HasLock()
     {
-        fixed (b.j* lockHandle = &cy)
-            return fy(lockHandle) != null;
+        fixed (b.ObjectHandle* lockHandle = &Lock)
+            return GetObjectHandle(lockHandle) != null;
     }
 
-    internal static unsafe void fm()
+    internal static unsafe void CreateLock()
     {
-        fixed (b.j* lockHandle = &cy)
-            fv(lockHandle, new object());
+        fixed (b.ObjectHandle* lockHandle = &Lock)
+            InitObjectHandle(lockHandle, new object());
     }
 
-    internal static unsafe void fz(b.j* i, object value)
+    internal static unsafe void AllocObjectHandle(b.ObjectHandle* i, object value)
     {
         System.IntPtr handle = (System.IntPtr)System.Runtime.InteropServices.GCHandle.Alloc(value);
         *(void**)i = handle.ToPointer();
     }
 
-    internal static unsafe void fr()
+    internal static unsafe void FreeLock()
     {
-        fixed (b.j* lockHandle = &cy)
+        fixed (b.ObjectHandle* lockHandle = &Lock)
         {
-            ((System.Runtime.InteropServices.GCHandle)fy(lockHandle)).Free();
+            ((System.Runtime.InteropServices.GCHandle)GetObjectHandle(lockHandle)).Free();
             *(void**)lockHandle = null;
         }
     }
 
     internal static unsafe void _atexit_m_appdomain(delegate*<void> f)
     {
-        fixed (b.j* lockHandle = &cy)
-        lock (((System.Runtime.InteropServices.GCHandle)fy(lockHandle)).Target)
+        fixed (b.ObjectHandle* lockHandle = &Lock)
+        lock (((System.Runtime.InteropServices.GCHandle)GetObjectHandle(lockHandle)).Target)
         {
             if (__onexitend_app_domain - __onexitbegin_app_domain == __exit_list_size_app_domain)
             {
@@ -176,20 +176,20 @@ namespace b
 
     internal struct LanguageSupport
     {
-        internal e ErrorMessage;
+        internal StringHandle ErrorMessage;
     }
 
     internal class ThisModule
     {
     }
 
-    internal struct j
+    internal struct ObjectHandle
     {
         internal System.IntPtr handle;
     }
 }
 
-internal struct e
+internal struct StringHandle
 {
     internal System.IntPtr handle;
 }

@@ -9,7 +9,7 @@ public unsafe class StartupTests
         Assert.True(AppDomain.CurrentDomain.IsDefaultAppDomain());
         Assert.Equal(new[] { b.Progress.State.completed, b.Progress.State.completed, b.Progress.State.completed, b.Progress.State.completed }, new[] { Module1.ce, Module1.bz, Module1.ch, Module1.bt });
         Assert.Equal(1, Module1.cb);
-        Assert.Equal((IntPtr)(delegate*<void>)&Module1.fr, (IntPtr)Module1.__onexitend_app_domain[-1]);
+        Assert.Equal((IntPtr)(delegate*<void>)&Module1.FreeLock, (IntPtr)Module1.__onexitend_app_domain[-1]);
     }
 }
 
