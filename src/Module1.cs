@@ -1,25 +1,25 @@
 internal partial class Module1
 {
     [System.Runtime.CompilerServices.FixedAddressValueType]
-    internal static int bq;
+    internal static int Uninitialized;
 
     [System.Runtime.CompilerServices.FixedAddressValueType]
-    internal static b.Progress.State bt;
+    internal static b.Progress.State PerAppDomainProgress;
 
     [System.Runtime.CompilerServices.FixedAddressValueType]
-    internal static bool bv;
+    internal static bool IsDefaultDomain;
 
     [System.Runtime.CompilerServices.FixedAddressValueType]
-    internal static b.Progress.State bz;
+    internal static b.Progress.State NativeProgress;
 
     [System.Runtime.CompilerServices.FixedAddressValueType]
-    internal static int cb;
+    internal static int Initialized;
 
     [System.Runtime.CompilerServices.FixedAddressValueType]
-    internal static b.Progress.State ce;
+    internal static b.Progress.State DefaultDomainProgress;
 
     [System.Runtime.CompilerServices.FixedAddressValueType]
-    internal static b.Progress.State ch;
+    internal static b.Progress.State PerProcessProgress;
 
     [System.Runtime.CompilerServices.FixedAddressValueType]
     internal static uint __exit_list_size_app_domain;
@@ -56,13 +56,13 @@ internal partial class Module1
     public static extern void Sleep(uint p0);
 
     [System.Security.SuppressUnmanagedCodeSecurity]
-    public static void gr(string p0, System.Exception p1)
+    public static void ThrowLoadError(string p0, System.Exception p1)
     {
         throw new System.Exception(p0, p1);
     }
 
     [System.Security.SuppressUnmanagedCodeSecurity]
-    public static void gr(string p0)
+    public static void ThrowLoadError(string p0)
     {
         throw new System.Exception(p0);
     }
@@ -73,13 +73,13 @@ internal partial class Module1
     public static extern void gs();
 
     [System.Security.SuppressUnmanagedCodeSecurity]
-    public static void gt(System.Exception p0, System.Exception p1)
+    public static void ThrowNestedLoadError(System.Exception p0, System.Exception p1)
     {
         throw new System.AggregateException("A nested exception occurred after the primary exception that caused the C++ module to load.\n", System.Linq.Enumerable.OfType<System.Exception>(new[] { p0, p1 }));
     }
 
     [System.Security.SuppressUnmanagedCodeSecurity]
-    public static void gu(System.EventHandler p0)
+    public static void AddUnloadHandler(System.EventHandler p0)
     {
         System.AppDomain.CurrentDomain.DomainUnload += p0;
         System.AppDomain.CurrentDomain.ProcessExit += p0;
@@ -176,161 +176,161 @@ internal partial class Module1
     public static extern unsafe int send(uint p0, sbyte *p1, int p2, int p3);
 
     [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
-    internal static bool eb()
+    internal static bool IsInDllMain()
     {
         return (byte)(__native_dllmain_reason!=uint.MaxValue ? 1 : 0) != 0;
     }
 
     [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
-    internal static bool ec()
+    internal static bool IsInProcessAttach()
     {
         return (byte)(__native_dllmain_reason==1u ? 1 : 0) != 0;
     }
 
     [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
-    internal static bool ed()
+    internal static bool IsInProcessDetach()
     {
         return (byte)(__native_dllmain_reason==0u ? 1 : 0) != 0;
     }
 
     [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
-    internal static bool ee()
+    internal static bool IsInVcclrit()
     {
         return (byte)(__native_vcclrit_reason!=uint.MaxValue ? 1 : 0) != 0;
     }
 
     [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
-    internal static bool ef()
+    internal static bool IsSafeForManagedCode()
     {
-        return (byte)(__native_dllmain_reason!=uint.MaxValue ? 1 : 0) == 0 || (byte)(ee() ? 1 : 0) != 0 || (byte)(ec() ? 1 : 0) == 0 && (byte)(ed() ? 1 : 0) == 0;
+        return (byte)(__native_dllmain_reason!=uint.MaxValue ? 1 : 0) == 0 || (byte)(IsInVcclrit() ? 1 : 0) != 0 || (byte)(IsInProcessAttach() ? 1 : 0) == 0 && (byte)(IsInProcessDetach() ? 1 : 0) == 0;
     }
 
-    internal static unsafe int eg(void* cookie)
+    internal static unsafe int DoNothing(void* cookie)
     {
         System.GC.KeepAlive(int.MaxValue);
         return 0;
     }
 
     [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
-    internal static bool ej()
+    internal static bool NeedsInitialization()
     {
-        return (byte)(eh() && !cj || ei() && !cl && __native_startup_state==__enative_startup_state.__uninitialized ? 1 : 0) != 0;
+        return (byte)(HasPerProcess() && !PerProcessInitialized || HasNative() && !NativeInitialized && __native_startup_state==__enative_startup_state.__uninitialized ? 1 : 0) != 0;
     }
 
     [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
-    internal static bool ek()
+    internal static bool NeedsUninitialization()
     {
-        return ck;
+        return DefaultDomainInitialized;
     }
 
-    internal static void em()
+    internal static void ResetInitialized()
     {
-        cb = 0;
+        Initialized = 0;
     }
 
-    internal static void en()
+    internal static void ResetUninitialized()
     {
-        bq = 0;
+        Uninitialized = 0;
     }
 
-    internal static void eo()
+    internal static void ResetIsDefaultDomain()
     {
-        bv = false;
+        IsDefaultDomain = false;
     }
 
-    internal static void ep()
+    internal static void ResetDefaultDomainProgress()
     {
-        ce = b.Progress.State.pending;
+        DefaultDomainProgress = b.Progress.State.pending;
     }
 
-    internal static void eq()
+    internal static void ResetNativeProgress()
     {
-        bz = b.Progress.State.pending;
+        NativeProgress = b.Progress.State.pending;
     }
 
-    internal static void er()
+    internal static void ResetPerProcessProgress()
     {
-        ch = b.Progress.State.pending;
+        PerProcessProgress = b.Progress.State.pending;
     }
 
-    internal static void es()
+    internal static void ResetPerAppDomainProgress()
     {
-        bt = b.Progress.State.pending;
+        PerAppDomainProgress = b.Progress.State.pending;
     }
 
-    internal static unsafe void eu(b.LanguageSupport* support)
+    internal static unsafe void InitializeDefaultAppDomain(b.LanguageSupport* support)
     {
         SetString((StringHandle*)support, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
-        el();
+        InitializeDefaultDomain();
     }
 
     [System.Diagnostics.DebuggerStepThrough]
-    internal static unsafe void ey(b.LanguageSupport* support)
+    internal static unsafe void RegisterUnloadEvents(b.LanguageSupport* support)
     {
         SetString((StringHandle*)support, "The C++ module failed to load during registration for the unload events.\n");
-        gu(new System.EventHandler(fd));
+        AddUnloadHandler(new System.EventHandler(OnUnload));
     }
 
-    internal static void fa()
+    internal static void UninitializeAppDomain()
     {
         _app_exit_callback();
     }
 
-    internal static unsafe int fb(void* cookie)
+    internal static unsafe int UninitializeProcess(void* cookie)
     {
         _exit_callback();
-        cj = false;
-        if ((byte)(cu ? 1 : 0) != 0)
+        PerProcessInitialized = false;
+        if ((byte)(NativeExitPending ? 1 : 0) != 0)
         {
             _cexit();
             __native_startup_state = __enative_startup_state.__uninitialized;
-            cu = false;
+            NativeExitPending = false;
         }
-        cl = false;
+        NativeInitialized = false;
         return 0;
     }
 
     [System.Runtime.ConstrainedExecution.ReliabilityContract(System.Runtime.ConstrainedExecution.Consistency.WillNotCorruptState, System.Runtime.ConstrainedExecution.Cer.Success)]
     [System.Runtime.ConstrainedExecution.PrePrepareMethod]
-    internal static void fd(object source, System.EventArgs arguments)
+    internal static void OnUnload(object source, System.EventArgs arguments)
     {
-        if (cb != 0 && System.Threading.Interlocked.Exchange(ref bq, 1) == 0)
+        if (Initialized != 0 && System.Threading.Interlocked.Exchange(ref Uninitialized, 1) == 0)
         {
-            bool is_last = (System.Threading.Interlocked.Decrement(ref cm)==0 ? 1 : 0) != 0;
+            bool is_last = (System.Threading.Interlocked.Decrement(ref LoadedDomains)==0 ? 1 : 0) != 0;
             _app_exit_callback();
             if ((byte)(is_last ? 1 : 0) != 0)
             {
-                fc();
+                UninitializeDefaultDomain();
             }
         }
     }
 
     [System.Runtime.ConstrainedExecution.ReliabilityContract(System.Runtime.ConstrainedExecution.Consistency.WillNotCorruptState, System.Runtime.ConstrainedExecution.Cer.Success)]
     [System.Diagnostics.DebuggerStepThrough]
-    internal static unsafe void fe(b.LanguageSupport* support, System.Exception innerException)
+    internal static unsafe void Cleanup(b.LanguageSupport* support, System.Exception innerException)
     {
         try
         {
-            bool is_last = (System.Threading.Interlocked.Decrement(ref cm) == 0 ? 1 : 0) != 0;
-            fa();
+            bool is_last = (System.Threading.Interlocked.Decrement(ref LoadedDomains) == 0 ? 1 : 0) != 0;
+            UninitializeAppDomain();
             if ((byte)(is_last ? 1 : 0) != 0)
             {
-                fc();
+                UninitializeDefaultDomain();
             }
         }
-        catch (System.Exception ev)
+        catch (System.Exception exception)
         {
-            gt(innerException, ev);
+            ThrowNestedLoadError(innerException, exception);
         }
         catch
         {
-            gt(innerException, null);
+            ThrowNestedLoadError(innerException, null);
         }
     }
 
     [System.Diagnostics.DebuggerStepThrough]
     [System.Runtime.ConstrainedExecution.ReliabilityContract(System.Runtime.ConstrainedExecution.Consistency.WillNotCorruptState, System.Runtime.ConstrainedExecution.Cer.Success)]
-    internal static unsafe void ff(b.LanguageSupport* support)
+    internal static unsafe void Initialize(b.LanguageSupport* support)
     {
         bool incremented = false;
         System.Runtime.CompilerServices.RuntimeHelpers.PrepareConstrainedRegions();
@@ -343,26 +343,26 @@ internal partial class Module1
             }
             finally
             {
-                System.Threading.Interlocked.Increment(ref cm);
+                System.Threading.Interlocked.Increment(ref LoadedDomains);
                 incremented = true;
             }
-            ez(support);
+            InitializeStages(support);
         }
-        catch (System.Exception ev)
+        catch (System.Exception exception)
         {
             if ((byte)(incremented ? 1 : 0) != 0)
             {
-                fe(support, ev);
+                Cleanup(support, exception);
             }
-            gr(GetString((StringHandle*)support), ev);
+            ThrowLoadError(GetString((StringHandle*)support), exception);
         }
         catch
         {
             if ((byte)(incremented ? 1 : 0) != 0)
             {
-                fe(support, null);
+                Cleanup(support, null);
             }
-            gr(GetString((StringHandle*)support), null);
+            ThrowLoadError(GetString((StringHandle*)support), null);
         }
     }
 
@@ -434,9 +434,9 @@ internal partial class Module1
         if (hasLock == true)
         {
             System.IntPtr buffer = System.Runtime.InteropServices.Marshal.AllocHGlobal(32 * sizeof(void*));
-            dc=(void**)(void*)buffer;
-            db=dc;
-            da=32u;
+            __onexitbegin_m=(void**)(void*)buffer;
+            __onexitend_m=__onexitbegin_m;
+            __exit_list_size=32u;
             result=1;
         }
         return result;
@@ -479,15 +479,15 @@ internal partial class Module1
     }
 
     [System.Diagnostics.DebuggerStepThrough]
-    internal static System.ModuleHandle ga()
+    internal static System.ModuleHandle ThisModuleHandle()
     {
         return typeof(b.ThisModule).Module.ModuleHandle;
     }
 
     [System.Diagnostics.DebuggerStepThrough]
-    internal static unsafe delegate*<void*> gb(delegate*<void*> methodToken)
+    internal static unsafe delegate*<void*> ResolveMethod(delegate*<void*> methodToken)
     {
-        System.IntPtr value = ga().ResolveMethodHandle((int)methodToken).GetFunctionPointer();
+        System.IntPtr value = ThisModuleHandle().ResolveMethodHandle((int)methodToken).GetFunctionPointer();
         return (delegate*<void*>)(void*)value;
     }
 

@@ -12,89 +12,89 @@ internal partial class Module1
     internal static uint __native_vcclrit_reason = uint.MaxValue;
     internal static __enative_startup_state __native_startup_state;
 
-    internal static bool cj;
-    internal static bool ck;
-    internal static bool cl;
-    internal static bool cu;
-    internal static int cm;
+    internal static bool PerProcessInitialized;
+    internal static bool DefaultDomainInitialized;
+    internal static bool NativeInitialized;
+    internal static bool NativeExitPending;
+    internal static int LoadedDomains;
 
-    internal static uint da;
-    internal static unsafe void** db;
-    internal static unsafe void** dc;
+    internal static uint __exit_list_size;
+    internal static unsafe void** __onexitend_m;
+    internal static unsafe void** __onexitbegin_m;
 
     static unsafe Module1()
     {
         b.LanguageSupport support;
-        ff(AllocLanguageSupport(&support));
+        Initialize(AllocLanguageSupport(&support));
         FreeLanguageSupport(&support);
     }
 
-    internal static unsafe void ez(b.LanguageSupport* support)
+    internal static unsafe void InitializeStages(b.LanguageSupport* support)
     {
-        if (!ef())
+        if (!IsSafeForManagedCode())
             _amsg_exit(33);
-        _initterm_m("em", "en", "eo", "ep", "eq", "er", "es");
-        bv = System.AppDomain.CurrentDomain.IsDefaultAppDomain();
+        _initterm_m("ResetInitialized", "ResetUninitialized", "ResetIsDefaultDomain", "ResetDefaultDomainProgress", "ResetNativeProgress", "ResetPerProcessProgress", "ResetPerAppDomainProgress");
+        IsDefaultDomain = System.AppDomain.CurrentDomain.IsDefaultAppDomain();
 
-        if (bv)
+        if (IsDefaultDomain)
         {
-            ce = b.Progress.State.started;
-            eu(support);
-            ce = b.Progress.State.completed;
+            DefaultDomainProgress = b.Progress.State.started;
+            InitializeDefaultAppDomain(support);
+            DefaultDomainProgress = b.Progress.State.completed;
         }
 
         SetString((StringHandle*)support, "The C++ module failed to load during native initialization.\n");
-        bz = b.Progress.State.started;
+        NativeProgress = b.Progress.State.started;
         __native_startup_state = __enative_startup_state.__initializing;
         __native_startup_state = __enative_startup_state.__initialized;
-        cu = true;
-        cl = true;
-        bz = b.Progress.State.completed;
+        NativeExitPending = true;
+        NativeInitialized = true;
+        NativeProgress = b.Progress.State.completed;
 
         SetString((StringHandle*)support, "The C++ module failed to load during process initialization.\n");
-        ch = b.Progress.State.started;
+        PerProcessProgress = b.Progress.State.started;
         _initterm_m("_initatexit_m");
-        cj = true;
-        ch = b.Progress.State.completed;
+        PerProcessInitialized = true;
+        PerProcessProgress = b.Progress.State.completed;
 
         SetString((StringHandle*)support, "The C++ module failed to load during appdomain initialization.\n");
-        bt = b.Progress.State.started;
+        PerAppDomainProgress = b.Progress.State.started;
         _initterm_m("_initatexit_app_domain", "FreeLockAtExit");
-        bt = b.Progress.State.completed;
+        PerAppDomainProgress = b.Progress.State.completed;
 
-        ey(support);
-        cb = 1;
+        RegisterUnloadEvents(support);
+        Initialized = 1;
     }
 
-    // Calls the initializers through gb, by their method tokens.
+    // Calls the initializers through ResolveMethod, by their method tokens.
     internal static unsafe void _initterm_m(params string[] names)
     {
         foreach (string name in names)
-            ((delegate*<void>)gb((delegate*<void*>)typeof(Module1).GetMethod(name, System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).MetadataToken))();
+            ((delegate*<void>)ResolveMethod((delegate*<void*>)typeof(Module1).GetMethod(name, System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).MetadataToken))();
     }
 
     // The module has a per-process stage (_initatexit_m) and a native one (_cexit at exit).
-    internal static bool eh()
+    internal static bool HasPerProcess()
     {
         return true;
     }
 
-    internal static bool ei()
+    internal static bool HasNative()
     {
         return true;
     }
 
-    internal static unsafe void el()
+    internal static unsafe void InitializeDefaultDomain()
     {
-        if (ej())
-            eg(null);
-        ck = true;
+        if (NeedsInitialization())
+            DoNothing(null);
+        DefaultDomainInitialized = true;
     }
 
-    internal static unsafe void fc()
+    internal static unsafe void UninitializeDefaultDomain()
     {
-        if (ek())
-            fb(null);
+        if (NeedsUninitialization())
+            UninitializeProcess(null);
     }
 
     internal static unsafe bool HasLock()
@@ -147,7 +147,7 @@ internal partial class Module1
 
     internal static unsafe void _exit_callback()
     {
-        RunExitList(ref dc, ref db);
+        RunExitList(ref __onexitbegin_m, ref __onexitend_m);
     }
 
     // Runs an at-exit list newest first, once, and frees it.

@@ -7,8 +7,8 @@ public unsafe class StartupTests
     public void FirstUseRunsEveryStage()
     {
         Assert.True(AppDomain.CurrentDomain.IsDefaultAppDomain());
-        Assert.Equal(new[] { b.Progress.State.completed, b.Progress.State.completed, b.Progress.State.completed, b.Progress.State.completed }, new[] { Module1.ce, Module1.bz, Module1.ch, Module1.bt });
-        Assert.Equal(1, Module1.cb);
+        Assert.Equal(new[] { b.Progress.State.completed, b.Progress.State.completed, b.Progress.State.completed, b.Progress.State.completed }, new[] { Module1.DefaultDomainProgress, Module1.NativeProgress, Module1.PerProcessProgress, Module1.PerAppDomainProgress });
+        Assert.Equal(1, Module1.Initialized);
         Assert.Equal((IntPtr)(delegate*<void>)&Module1.FreeLock, (IntPtr)Module1.__onexitend_app_domain[-1]);
     }
 }
