@@ -491,14 +491,14 @@ internal partial class Module1
         return (delegate*<void*>)(void*)value;
     }
 
-    internal static unsafe ServerMessage *gc(ServerMessage *m)
+    internal static unsafe ServerMessage *InitServerMessage(ServerMessage *m)
     {
         *(short*)m=20;
         *((sbyte*)m+2)=0;
         return m;
     }
     
-    internal static unsafe ClientMessage *gd(ClientMessage *m)
+    internal static unsafe ClientMessage *InitClientMessage(ClientMessage *m)
     {
         return m;
     }
@@ -508,7 +508,7 @@ internal partial class Module1
         return (1 << i) & PlHere;
     }
 
-    internal static unsafe Pocket *gf(Pocket *p)
+    internal static unsafe Pocket *InitPocket(Pocket *p)
     {
         p->bsize=0;
         p->size=0;
@@ -516,17 +516,17 @@ internal partial class Module1
         return p;
     }
 
-    internal static unsafe Pocket *gf(Pocket *p, int front_space, int back_space)
+    internal static unsafe Pocket *InitPocket(Pocket *p, int front_space, int back_space)
     {
         p->bsize=0;
         p->cur=front_space;
-        int sl = back_space + front_space;
-        p->size=sl;
-        p->buf=(sbyte*)@new((uint)sl);
+        int length = back_space + front_space;
+        p->size=length;
+        p->buf=(sbyte*)@new((uint)length);
         return p;
     }
 
-    internal static unsafe void gg(Pocket *p)
+    internal static unsafe void ClearPocket(Pocket *p)
     {
         if (p->size!=0)
             delete(p->buf);
@@ -535,13 +535,13 @@ internal partial class Module1
         p->cur=0;
     }
 
-    internal static unsafe void gh(Pocket *p, int it)
+    internal static unsafe void SendPocket(Pocket *p, int it)
     {	
         MySend(it, (sbyte*)&p->bsize, 4);
         MySend(it, &p->buf[p->cur], p->bsize);
     }
   
-    internal static unsafe void gi(Pocket *p, int it)
+    internal static unsafe void ReceivePocket(Pocket *p, int it)
     {
         if (p->size!=0)
             delete(p->buf);
@@ -551,23 +551,23 @@ internal partial class Module1
         
         // Теперь получим. :-)
         MyRecv(it, (sbyte*)&p->bsize, 4);
-        int sl=p->bsize;
-        if (sl!=0)
+        int length=p->bsize;
+        if (length!=0)
         {
-            p->buf=sl>0 ? (sbyte*)@new((uint)sl) : null;
+            p->buf=length>0 ? (sbyte*)@new((uint)length) : null;
             if (p->buf==null)
             {
                 // A length that can't be held: the player's stream can't be followed, so the player is dropped.
                 PlayerLeaves(it);
                 return;
             }
-            sl=p->bsize;
-            p->size=sl;
-            MyRecv(it, &p->buf[p->cur], sl);
+            length=p->bsize;
+            p->size=length;
+            MyRecv(it, &p->buf[p->cur], length);
         }
     }
 
-    internal static unsafe void gn(Pocket *p)
+    internal static unsafe void FreePocket(Pocket *p)
     {
         if (p->size!=0)
             delete(p->buf);
@@ -576,12 +576,12 @@ internal partial class Module1
         p->cur=0;
     }
 
-    internal static unsafe int go(Pocket *p)
+    internal static unsafe int PocketLength(Pocket *p)
     {
         return p->bsize;
     }
 
-    internal static unsafe sbyte *gq(Pocket *p)
+    internal static unsafe sbyte *PocketData(Pocket *p)
     {
         return &p->buf[p->cur];
     }

@@ -34,23 +34,23 @@ internal partial class Module1
             PlHere |= 1 << i;
             System.Console.WriteLine("Player " + i + " joined from " + new string(inet_ntoa(address.address)));
 
-            gf(&p, 0, sizeof(ServerMessage));
-            gc((ServerMessage*)gq(&p))->player = (sbyte)i;
+            InitPocket(&p, 0, sizeof(ServerMessage));
+            InitServerMessage((ServerMessage*)PocketData(&p))->player = (sbyte)i;
             p.bsize = sizeof(ServerMessage);
-            gh(&p, i);
-            gg(&p);
+            SendPocket(&p, i);
+            ClearPocket(&p);
         }
 
-        gf(&p);
+        InitPocket(&p);
         while (PlHere != 0)
             for (int i = 0; i < players; i++)
             {
-                gi(&p, i);
-                if (go(&p) != 0 && PlayerOnline(i) != 0)
+                ReceivePocket(&p, i);
+                if (PocketLength(&p) != 0 && PlayerOnline(i) != 0)
                     for (int to = 0; to < players; to++)
-                        gh(&p, to);
+                        SendPocket(&p, to);
             }
-        gn(&p);
+        FreePocket(&p);
 
         closesocket(listener);
         WSACleanup();
