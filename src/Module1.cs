@@ -44,7 +44,7 @@ internal partial class Module1
     [System.Runtime.InteropServices.DllImport("msvcrt", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity]
-    public static extern void _amsg_exit(int p0);
+    public static extern void _amsg_exit(int rterrnum);
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
     [System.Security.SuppressUnmanagedCodeSecurity]
@@ -53,18 +53,18 @@ internal partial class Module1
     [System.Runtime.InteropServices.DllImport("kernel32", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity]
-    public static extern void Sleep(uint p0);
+    public static extern void Sleep(uint milliseconds);
 
     [System.Security.SuppressUnmanagedCodeSecurity]
-    public static void ThrowLoadError(string p0, System.Exception p1)
+    public static void ThrowLoadError(string message, System.Exception innerException)
     {
-        throw new System.Exception(p0, p1);
+        throw new System.Exception(message, innerException);
     }
 
     [System.Security.SuppressUnmanagedCodeSecurity]
-    public static void ThrowLoadError(string p0)
+    public static void ThrowLoadError(string message)
     {
-        throw new System.Exception(p0);
+        throw new System.Exception(message);
     }
 
     [System.Runtime.InteropServices.DllImport("msvcrt", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
@@ -73,16 +73,16 @@ internal partial class Module1
     public static extern void gs();
 
     [System.Security.SuppressUnmanagedCodeSecurity]
-    public static void ThrowNestedLoadError(System.Exception p0, System.Exception p1)
+    public static void ThrowNestedLoadError(System.Exception innerException, System.Exception nestedException)
     {
-        throw new System.AggregateException("A nested exception occurred after the primary exception that caused the C++ module to load.\n", System.Linq.Enumerable.OfType<System.Exception>(new[] { p0, p1 }));
+        throw new System.AggregateException("A nested exception occurred after the primary exception that caused the C++ module to load.\n", System.Linq.Enumerable.OfType<System.Exception>(new[] { innerException, nestedException }));
     }
 
     [System.Security.SuppressUnmanagedCodeSecurity]
-    public static void AddUnloadHandler(System.EventHandler p0)
+    public static void AddUnloadHandler(System.EventHandler handler)
     {
-        System.AppDomain.CurrentDomain.DomainUnload += p0;
-        System.AppDomain.CurrentDomain.ProcessExit += p0;
+        System.AppDomain.CurrentDomain.DomainUnload += handler;
+        System.AppDomain.CurrentDomain.ProcessExit += handler;
     }
 
     [System.Runtime.InteropServices.DllImport("msvcrt", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
@@ -93,37 +93,37 @@ internal partial class Module1
     [System.Runtime.InteropServices.DllImport("msvcrt", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int __FrameUnwindFilter(_EXCEPTION_POINTERS *p0);
+    public static extern unsafe int __FrameUnwindFilter(_EXCEPTION_POINTERS *pointers);
 
     [System.Runtime.InteropServices.DllImport("ws2_32", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity]
-    public static extern unsafe uint accept(uint p0, sockaddr *p1, int *p2);
+    public static extern unsafe uint accept(uint socket, sockaddr *address, int *length);
 
     [System.Runtime.InteropServices.DllImport("ws2_32", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity]
-    public static extern int listen(uint p0, int p1);
+    public static extern int listen(uint socket, int backlog);
 
     [System.Runtime.InteropServices.DllImport("ws2_32", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int bind(uint p0, sockaddr *p1, int p2);
+    public static extern unsafe int bind(uint socket, sockaddr *address, int length);
 
     [System.Runtime.InteropServices.DllImport("ws2_32", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity]
-    public static extern uint htonl(uint p0);
+    public static extern uint htonl(uint host);
 
     [System.Runtime.InteropServices.DllImport("ws2_32", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity]
-    public static extern ushort htons(ushort p0);
+    public static extern ushort htons(ushort host);
 
     [System.Runtime.InteropServices.DllImport("ws2_32", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity]
-    public static extern uint socket(int p0, int p1, int p2);
+    public static extern uint socket(int family, int type, int protocol);
 
     [System.Runtime.InteropServices.DllImport("ws2_32", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
@@ -133,47 +133,47 @@ internal partial class Module1
     [System.Runtime.InteropServices.DllImport("ws2_32", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int WSAStartup(ushort p0, WSAData *p1);
+    public static extern unsafe int WSAStartup(ushort version, WSAData *data);
 
     [System.Runtime.InteropServices.DllImport("ws2_32", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity]
-    public static extern int closesocket(uint p0);
+    public static extern int closesocket(uint socket);
 
     [System.Runtime.InteropServices.DllImport("ws2_32", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity]
-    public static extern unsafe sbyte *inet_ntoa(in_addr p0);
+    public static extern unsafe sbyte *inet_ntoa(in_addr address);
 
     [System.Runtime.InteropServices.DllImport("ws2_32", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity]
-    public static extern unsafe hostent *gethostbyname(sbyte *p0);
+    public static extern unsafe hostent *gethostbyname(sbyte *name);
 
     [System.Runtime.InteropServices.DllImport("ws2_32", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int gethostname(sbyte *p0, int p1);
+    public static extern unsafe int gethostname(sbyte *name, int length);
 
     [System.Runtime.InteropServices.DllImport("msvcrt", EntryPoint = "free", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void delete(void *p0);
+    public static extern unsafe void delete(void *block);
 
     [System.Runtime.InteropServices.DllImport("msvcrt", EntryPoint = "malloc", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void *@new(uint p0);
+    public static extern unsafe void *@new(uint size);
 
     [System.Runtime.InteropServices.DllImport("ws2_32", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int recv(uint p0, sbyte *p1, int p2, int p3);
+    public static extern unsafe int recv(uint socket, sbyte *bytes, int count, int flags);
 
     [System.Runtime.InteropServices.DllImport("ws2_32", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int send(uint p0, sbyte *p1, int p2, int p3);
+    public static extern unsafe int send(uint socket, sbyte *bytes, int count, int flags);
 
     [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
     internal static bool IsInDllMain()
