@@ -178,31 +178,31 @@ internal partial class Module1
     [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
     internal static bool IsInDllMain()
     {
-        return (byte)(__native_dllmain_reason!=uint.MaxValue ? 1 : 0) != 0;
+        return __native_dllmain_reason!=uint.MaxValue;
     }
 
     [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
     internal static bool IsInProcessAttach()
     {
-        return (byte)(__native_dllmain_reason==1u ? 1 : 0) != 0;
+        return __native_dllmain_reason==1u;
     }
 
     [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
     internal static bool IsInProcessDetach()
     {
-        return (byte)(__native_dllmain_reason==0u ? 1 : 0) != 0;
+        return __native_dllmain_reason==0u;
     }
 
     [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
     internal static bool IsInVcclrit()
     {
-        return (byte)(__native_vcclrit_reason!=uint.MaxValue ? 1 : 0) != 0;
+        return __native_vcclrit_reason!=uint.MaxValue;
     }
 
     [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
     internal static bool IsSafeForManagedCode()
     {
-        return (byte)(__native_dllmain_reason!=uint.MaxValue ? 1 : 0) == 0 || (byte)(IsInVcclrit() ? 1 : 0) != 0 || (byte)(IsInProcessAttach() ? 1 : 0) == 0 && (byte)(IsInProcessDetach() ? 1 : 0) == 0;
+        return __native_dllmain_reason==uint.MaxValue || IsInVcclrit() || !IsInProcessAttach() && !IsInProcessDetach();
     }
 
     internal static unsafe int DoNothing(void* cookie)
@@ -214,7 +214,7 @@ internal partial class Module1
     [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
     internal static bool NeedsInitialization()
     {
-        return (byte)(HasPerProcess() && !PerProcessInitialized || HasNative() && !NativeInitialized && __native_startup_state==__enative_startup_state.__uninitialized ? 1 : 0) != 0;
+        return HasPerProcess() && !PerProcessInitialized || HasNative() && !NativeInitialized && __native_startup_state==__enative_startup_state.__uninitialized;
     }
 
     [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
@@ -423,7 +423,7 @@ internal partial class Module1
         {
             CreateLock();
         }
-        return (byte)(HasLock() ? 1 : 0) != 0;
+        return HasLock();
     }
 
     [System.Diagnostics.DebuggerStepThrough]
