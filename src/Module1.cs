@@ -434,7 +434,7 @@ internal partial class Module1
         if (hasLock == true)
         {
             System.IntPtr buffer = System.Runtime.InteropServices.Marshal.AllocHGlobal(32 * sizeof(void*));
-            __onexitbegin_m=(void**)(void*)buffer;
+            __onexitbegin_m=(void**)buffer;
             __onexitend_m=__onexitbegin_m;
             __exit_list_size=32u;
             result=1;
@@ -449,7 +449,7 @@ internal partial class Module1
         if (hasLock == true)
         {
             System.IntPtr buffer = System.Runtime.InteropServices.Marshal.AllocHGlobal(32 * sizeof(void*));
-            __onexitbegin_app_domain=(void**)(void*)buffer;
+            __onexitbegin_app_domain=(void**)buffer;
             __onexitend_app_domain=__onexitbegin_app_domain;
             __exit_list_size_app_domain=32u;
         }

@@ -132,7 +132,7 @@ internal partial class Module1
             if (__onexitend_app_domain - __onexitbegin_app_domain == __exit_list_size_app_domain)
             {
                 System.IntPtr grown = System.Runtime.InteropServices.Marshal.ReAllocHGlobal((System.IntPtr)__onexitbegin_app_domain, (System.IntPtr)(2 * __exit_list_size_app_domain * sizeof(void*)));
-                __onexitbegin_app_domain = (void**)(void*)grown;
+                __onexitbegin_app_domain = (void**)grown;
                 __onexitend_app_domain = __onexitbegin_app_domain + __exit_list_size_app_domain;
                 __exit_list_size_app_domain *= 2;
             }
